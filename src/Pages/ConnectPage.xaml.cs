@@ -86,12 +86,10 @@ public sealed partial class ConnectPage : Page
                 .ThenBy(r => r.Name)
                 .ToList();
 
-            // Thumbnails load one after another before the list is shown, so one slow device
-            // delays the whole list.
-            foreach (var r in rows) await r.LoadThumbAsync(api);
-
             DeviceList.ItemsSource = rows;
             DevMsg.Text = rows.Count == 0 ? "端末がありません" : $"{rows.Count} 台";
+            // The list shows at once; online marks and thumbnails are filled in afterwards.
+            _ = FillOnlineAsync(rows, DeviceList);
         }
         catch (Exception ex)
         {
