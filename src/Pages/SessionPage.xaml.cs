@@ -315,10 +315,10 @@ namespace RalneVex.Desktop.Pages
             _client?.CtrlAsync(new
             {
                 t = "quality",
-                maxSide = q.MaxSide,
-                fps = q.Fps,
+                fps = q.fps,
+                spp = q.spp,
                 rate,
-                keyint = q.Keyint,
+                kbps = q.kbps,
             });
         }
 

@@ -278,7 +278,7 @@ public sealed class RelayClient : IAsyncDisposable
             bool keyframe = p[5] == 1;
             int gw = BinaryPrimitives.ReadUInt16BigEndian(p[6..]), gh = BinaryPrimitives.ReadUInt16BigEndian(p[8..]);
             int dw = BinaryPrimitives.ReadUInt16BigEndian(p[10..]);
-            Video?.Invoke(new VideoFrame(p[12..].ToArray(), keyframe, gw, gh, dw));
+            Video?.Invoke(new VideoFrame(p[12..].ToArray(), keyframe, dw, gw, gh));
         }
         else if (kind == 1)       // JPEG frame (分割送信)
         {
