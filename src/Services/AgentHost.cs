@@ -112,7 +112,8 @@ public sealed class AgentHost
 
     void Kill()
     {
-        try { if (_process is { HasExited: false }) _process.Kill(entireProcessTree: true); }
+        //  The agent is waited for, so a restart doesn't attach to the one that is going away.
+        try { if (_process is { HasExited: false }) { _process.Kill(entireProcessTree: true); _process.WaitForExit(5000); } }
         catch (Exception ex) { Log.Write("agent: stop " + ex.Message); }
         _process?.Dispose();
         _process = null;

@@ -75,9 +75,12 @@ namespace RalneVex.HostStub
                     using var ws = new ClientWebSocket();
                     await ws.ConnectAsync(Ws("/ws/host"), default);
                     var peer = new Peer(ws);
-                    await peer.SendTextAsync(new { type = "register", id = _s.Id, name = _s.Name, hostname = Environment.MachineName, platform = Platform });
+                    var registered = _s.Name;
+                    await peer.SendTextAsync(new { type = "register", id = _s.Id, name = registered, hostname = Environment.MachineName, platform = Platform });
                     await peer.SendTextAsync(new { type = "thumb", jpeg = Convert.ToBase64String(Screen.Jpeg) });
                     _serverPeer = peer;
+                    //  A name set while registering is handed on here, since set_name saw no server yet.
+                    if (_s.Name != registered) await peer.SendTextAsync(new { type = "name", name = _s.Name });
                     PushStatus();
                     while (await peer.ReceiveAsync() is { Text: { } text })
                     {

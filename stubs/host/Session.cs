@@ -14,7 +14,7 @@ sealed class Session(string sid, string ip, Peer peer)
     public Peer Peer { get; } = peer;
     public long Since { get; } = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
     public string ViewerName { get; set; } = "";
-    public bool Asking, Authed, Input = true, Clip = true, Files = true;
+    public bool Asking, Answered, Authed, Input = true, Clip = true, Files = true;
     public readonly ECDiffieHellman Ecdh = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
     public readonly byte[] Nonce = RandomNumberGenerator.GetBytes(32);
     public string HostPub = "", ViewerPub = "";
@@ -67,7 +67,7 @@ sealed partial class Agent
                     case "auth" when !s.Authed:
                         (s.ViewerPub, s.ViewerName) = ((string?)m["ecdh"] ?? "", (string?)m["name"] ?? "");
                         if (PasscodeMatches(s, m)) { await AuthOkAsync(s); break; }
-                        if (s.Asking) break;   // the person at this PC answers instead
+                        if (s.Asking || s.Answered) break;   // the person at this PC answers instead
                         var remaining = --_triesLeft;
                         Log($"auth_fail {sid}: {remaining} left");
                         if (remaining <= 0) (_lockedUntil, _triesLeft) = (DateTime.UtcNow.AddSeconds(60), MaxTries);
@@ -99,6 +99,7 @@ sealed partial class Agent
 
     async Task AnswerAskAsync(Session s, bool ok)
     {
+        s.Answered = true;
         if (ok) { await AuthOkAsync(s); return; }
         s.Asking = false;
         await s.Peer.SendTextAsync(new { t = "denied", why = "相手に断られました" });
