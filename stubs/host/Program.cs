@@ -26,6 +26,7 @@ namespace RalneVex.HostStub
     {
         public static readonly JsonSerializerOptions Json = new() { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
         const string Eula = "# 利用許諾(スタンドイン)\n\nこのエージェントは開発用の代役です。\n\n- 画面は空の画像です\n- 入力はログに書くだけです\n";
+        static readonly string EulaHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(Eula)));
 
         readonly string _server, _dataDir, _statePath, _logPath;
         readonly State _s;
@@ -160,7 +161,6 @@ namespace RalneVex.HostStub
         {
             List<Session> sessions;
             lock (_gate) sessions = [.. _sessions.Values];
-            var eulaHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(Eula)));
             return new
             {
                 asks = sessions.Where(x => x.Asking).Select(x => new { sid = x.Sid, name = x.ViewerName, ip = x.Ip }),
@@ -176,7 +176,7 @@ namespace RalneVex.HostStub
                     input = x.Input, clip = x.Clip, files = x.Files,
                 }),
                 _s.Controllers,
-                eula_required = _s.EulaAccepted == eulaHash ? null : new { hash = eulaHash, version = "1", body = Eula },
+                eula_required = _s.EulaAccepted == EulaHash ? null : new { hash = EulaHash, version = "1", body = Eula },
                 _s.AudioOn, _s.AudioSource,
             };
         }
@@ -195,9 +195,7 @@ namespace RalneVex.HostStub
                     _s.Fps = (int)a["fps"]!; _s.Scale = (double)a["spp"]!; _s.Kbps = (int)a["kbps"]!;
                     break;
                 case "set_audio": _s.AudioOn = (bool)a["on"]!; _s.AudioSource = (string?)a["source"] ?? "system"; break;
-                case "accept_eula":
-                    _s.EulaAccepted = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(Eula)));
-                    break;
+                case "accept_eula": _s.EulaAccepted = EulaHash; break;
                 case "rotate_passcode": _s.AutoPasscode = State.NewPasscode(); break;
                 case "set_sharing": _s.Sharing = (bool)a["on"]!; break;
                 case "set_notice_bar": _s.NoticeBar = (bool)a["on"]!; break;
