@@ -28,7 +28,7 @@ namespace RalneVex.HostStub
         const string Eula = "# 利用許諾(スタンドイン)\n\nこのエージェントは開発用の代役です。\n\n- 画面は空の画像です\n- 入力はログに書くだけです\n";
         static readonly string EulaHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(Eula)));
 
-        readonly string _server, _dataDir, _statePath, _logPath;
+        readonly string _server, _statePath, _logPath;
         readonly State _s;
         readonly object _gate = new();
         readonly List<StreamWriter> _clients = [];
@@ -41,7 +41,6 @@ namespace RalneVex.HostStub
         public Agent(string server, string dataDir, Dictionary<string, string> opt)
         {
             _server = server.TrimEnd('/');
-            _dataDir = dataDir;
             _statePath = Path.Combine(dataDir, "state.json");
             _logPath = Path.Combine(dataDir, "host.log");
             _s = File.Exists(_statePath) ? JsonSerializer.Deserialize<State>(File.ReadAllText(_statePath), Json)! : new State();
