@@ -1,3 +1,4 @@
+using System.Net.NetworkInformation;
 using System.Text.Json;
 using RalneVex.Desktop.Viewer;
 using Windows.System;
@@ -66,16 +67,23 @@ public class SessionTests(Stubs stubs)
     }
 
     [Fact]
-    public async Task An_unknown_or_offline_device_is_reported_offline()
+    public async Task An_unknown_or_offline_device_is_reported_offline_and_disposing_closes_its_sockets()
     {
+        int before = OpenToServer();
         var v = new Viewer(stubs.ServerUrl, "299999999", "123456");
         await v.Client.ConnectAsync();
 
         await Stubs.Until(() => v.ClosedWith != null);
 
         Assert.Equal("その端末はオフラインです", v.ClosedWith);
+        Assert.True(OpenToServer() > before);
         await v.Client.DisposeAsync();
+        await Stubs.Until(() => OpenToServer() <= before, 5);
     }
+
+    /// <summary>Established TCP connections to the server stand-in's port.</summary>
+    int OpenToServer() => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
+        .Count(c => c.State == TcpState.Established && c.RemoteEndPoint.Port == new Uri(stubs.ServerUrl).Port);
 
     [Fact]
     public void Extended_scan_codes_name_other_keys_than_plain_ones()

@@ -33,7 +33,7 @@ public sealed class RelayClient : IAsyncDisposable
     string _pubB64 = "";
     AesGcm? _seal, _open;
     ulong _ctr;
-    bool _closed, _authSent;
+    bool _closed, _authSent, _shutDown;
 
     /// <summary>認証が通ったかどうか。false の間は入力を送らない。</summary>
     public bool Authed { get; private set; }
@@ -352,8 +352,9 @@ public sealed class RelayClient : IAsyncDisposable
 
     public async Task CloseAsync()
     {
-        if (_closed) return;
-        _closed = true;
+        // Fail がもう _closed を立てていても、ソケットとループは閉じる
+        if (_shutDown) return;
+        _shutDown = _closed = true;
         try { await SendSignalAsync(new { type = "bye", device_id = _deviceId, sid = Sid }).ConfigureAwait(false); } catch { }
         _cts.Cancel();
         foreach (var ws in new[] { _relay, _sig })
