@@ -20,6 +20,7 @@ public sealed class RelayClient : IAsyncDisposable
     public const byte ChFile = 0x04;
     public const byte ChAudio = 0x05;
     const byte FlagBinary = 0x01;
+    const int MinIters = 100_000;
     static readonly byte[] InfoH2V = Encoding.UTF8.GetBytes("ralnevex-relay-v1|h2v");
     static readonly byte[] InfoV2H = Encoding.UTF8.GetBytes("ralnevex-relay-v1|v2h");
 
@@ -193,11 +194,17 @@ public sealed class RelayClient : IAsyncDisposable
         var hostPub = m.TryGetProperty("host_pub", out var hp) ? hp.GetString() ?? "" : "";
         var autoSalt = Convert.FromBase64String(m.GetProperty("auto_salt").GetString() ?? "");
         var fixedSalt = Convert.FromBase64String(m.GetProperty("fixed_salt").GetString() ?? "");
-        int iters = m.TryGetProperty("iters", out var it) ? it.GetInt32() : 100_000;
+        int iters = m.TryGetProperty("iters", out var it) ? it.GetInt32() : MinIters;
 
         if (hostPub.Length == 0)
         {
             Fail("端末が ECDH 公開鍵を返しませんでした(古いエージェント?)");
+            return;
+        }
+        // 反復の少ない PBKDF2 で答えると、返した HMAC からパスコードを安く割り出せる
+        if (iters < MinIters)
+        {
+            Fail("端末が弱いパスコード検査を求めました");
             return;
         }
 
