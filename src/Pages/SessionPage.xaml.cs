@@ -322,15 +322,16 @@ namespace RalneVex.Desktop.Pages
             });
         }
 
-        private void Cad_Click(object sender, RoutedEventArgs e) => _client?.InputAsync(new { t = "cad" });
+        private void Cad_Click(object sender, RoutedEventArgs e) { if (CanSend) _client!.InputAsync(new { t = "cad" }); }
 
         private async void Key_Click(object sender, RoutedEventArgs e)
         {
-            if (sender is not Button b || b.Tag is not string code || _client == null) return;
-            await _client.InputAsync(new { t = "kd", k = code });
+            if (sender is not Button b || b.Tag is not string code || !CanSend) return;
+            await _client!.InputAsync(new { t = "kd", k = code });
             // Sends down, then up 30 ms later, as one tap. Focus then returns to the surface so
-            // typing goes to the remote again.
+            // typing goes to the remote again. A session closed during the delay gets no key up.
             await Task.Delay(30);
+            if (_client == null) return;
             await _client.InputAsync(new { t = "ku", k = code });
             InputSurface.Focus(FocusState.Programmatic);
         }
