@@ -112,7 +112,8 @@ public sealed partial class SettingsPage : Page
 
         Show("保存しました。エージェントを再起動しています…", InfoBarSeverity.Informational);
         await App.Agent.RestartAsync(url);
-        Show("エージェントを再起動しました", InfoBarSeverity.Success);
+        Show(App.Agent.State == AgentState.Running ? "エージェントを再起動しました" : App.Agent.Message,
+             App.Agent.State == AgentState.Running ? InfoBarSeverity.Success : InfoBarSeverity.Error);
     }
 
     async void TestServer_Click(object sender, RoutedEventArgs e)
