@@ -239,7 +239,8 @@ public sealed partial class ConnectPage : Page
 
     private void PassBox_KeyDown(object sender, KeyRoutedEventArgs e)
     {
-        if (e.Key == VirtualKey.Enter) Connect_Click(sender, e);
+        // While a check runs the button is off, and Enter is ignored like a click on it.
+        if (e.Key == VirtualKey.Enter && ConnectBtn.IsEnabled) Connect_Click(sender, e);
     }
 
     private async void Connect_Click(object sender, RoutedEventArgs e)
