@@ -327,7 +327,7 @@ public sealed partial class ThisDevicePage : Page
                 Arguments = $"-NoProfile -ExecutionPolicy Bypass -File \"{script}\" " +
                             $"-Server \"{server}\" -Source \"{dir}\"",
             };
-            var p = Process.Start(si);
+            using var p = Process.Start(si);
             // The wait runs off the UI thread. Start can return null, and then the install check
             // below runs at once.
             if (p != null) await Task.Run(() => p.WaitForExit());
