@@ -116,7 +116,9 @@ public partial class App : Application
                         catch (Exception ex) { RalneVex.Desktop.Services.Log.Write("接続の求めに答えられません: " + ex.Message); }
                     });
                 };
-                w.Gone += sid => _asks.Remove(sid);
+                // An answered ask keeps its entry until a status drops it, so a status sent before
+                // the agent took the answer opens no second prompt.
+                w.Gone += sid => { if (Agent.Control?.Latest?.Asks.Any(x => x.SID == sid) != true) _asks.Remove(sid); };
                 _asks[a.SID] = w;
             }
         });
