@@ -12,11 +12,11 @@ using Microsoft.UI.Xaml;
 namespace RalneVex.Desktop;
 
 /// <summary>
-/// RalneVex の本体です(仕様書 §2.1・§14.3 Phase 1)。
+/// RalneVex の本体です(仕様書 §2.1)。
 /// </summary>
 public partial class App : Application
 {
-    private RalneVex.Desktop.Services.TrayIcon? _tray;
+    private TrayIcon? _tray;
     private bool _exiting;
 
     public static MainWindow? Main { get; private set; }
@@ -33,15 +33,15 @@ public partial class App : Application
         //  未処理の例外は記録して、アプリを落とさない。
         UnhandledException += (_, e) =>
         {
-            RalneVex.Desktop.Services.Log.Write("未処理の例外: " + e.Exception);
+            Log.Write("未処理の例外: " + e.Exception);
             // Marking the exception handled keeps the process running.
             e.Handled = true;
         };
         AppDomain.CurrentDomain.UnhandledException += (_, e) =>
-            RalneVex.Desktop.Services.Log.Write("未処理の例外(AppDomain): " + e.ExceptionObject);
-        System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (_, e) =>
+            Log.Write("未処理の例外(AppDomain): " + e.ExceptionObject);
+        TaskScheduler.UnobservedTaskException += (_, e) =>
         {
-            RalneVex.Desktop.Services.Log.Write("未処理の例外(Task): " + e.Exception);
+            Log.Write("未処理の例外(Task): " + e.Exception);
             e.SetObserved();
         };
     }
@@ -110,10 +110,10 @@ public partial class App : Application
                     var c = Agent.Control;
                     if (c is null) return;
                     // The network reply runs off the UI thread, and its failures are only logged.
-                    _ = System.Threading.Tasks.Task.Run(async () =>
+                    _ = Task.Run(async () =>
                     {
                         try { await c.AnswerAskAsync(sid, ok); }
-                        catch (Exception ex) { RalneVex.Desktop.Services.Log.Write("接続の求めに答えられません: " + ex.Message); }
+                        catch (Exception ex) { Log.Write("接続の求めに答えられません: " + ex.Message); }
                     });
                 };
                 // An answered ask keeps its entry until a status drops it, so a status sent before
