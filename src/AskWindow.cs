@@ -1,4 +1,3 @@
-#nullable disable
 using System;
 using System.IO;
 using Microsoft.UI;
@@ -25,7 +24,7 @@ public sealed class AskWindow
 
     public string SID { get; }
 
-    private readonly Microsoft.UI.Xaml.Window _w = new();
+    private readonly Window _w = new();
     private bool _answered;
     private bool _quiet;  //  こちらから畳んだ時は、答えなかった扱いにしない。
 
@@ -35,7 +34,7 @@ public sealed class AskWindow
         // A blank name is shown as a placeholder rather than left empty.
         var who = string.IsNullOrWhiteSpace(a.Name) ? "名乗りのない相手" : a.Name;
 
-        var box = new StackPanel { Spacing = 10, Padding = new Microsoft.UI.Xaml.Thickness(24) };
+        var box = new StackPanel { Spacing = 10, Padding = new Thickness(24) };
         box.Children.Add(new TextBlock {
             Text = "接続を許可しますか", FontSize = 20, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold
         });
@@ -56,7 +55,7 @@ public sealed class AskWindow
 
         var row = new StackPanel {
             Orientation = Orientation.Horizontal, Spacing = 10,
-            HorizontalAlignment = HorizontalAlignment.Right, Margin = new Microsoft.UI.Xaml.Thickness(0, 8, 0, 0)
+            HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 8, 0, 0)
         };
         row.Children.Add(deny);
         row.Children.Add(allow);
