@@ -283,9 +283,9 @@ public sealed class RelayClient : IAsyncDisposable
         if (kind == 2)       // H.264 access units (Annex B)
         {
             bool keyframe = p[5] == 1;
-            int gw = BinaryPrimitives.ReadUInt16BigEndian(p[6..]), gh = BinaryPrimitives.ReadUInt16BigEndian(p[8..]);
-            int dw = BinaryPrimitives.ReadUInt16BigEndian(p[10..]);
-            Video?.Invoke(new VideoFrame(p[12..].ToArray(), keyframe, dw, gw, gh));
+            int width = BinaryPrimitives.ReadUInt16BigEndian(p[6..]), height = BinaryPrimitives.ReadUInt16BigEndian(p[8..]);
+            int durMs = BinaryPrimitives.ReadUInt16BigEndian(p[10..]);
+            Video?.Invoke(new VideoFrame(p[12..].ToArray(), keyframe, durMs, width, height));
         }
         else if (kind == 1)       // JPEG frame (分割送信)
         {
