@@ -144,24 +144,24 @@ namespace RalneVex.Desktop.Pages
                     break;
                 case "auth_fail":
                     // A missing count shows as 0 remaining.
-                    int rem = m.TryGetProperty("remaining", out var rE) ? rE.GetInt32() : 0;
+                    int rem = m.TryGetProperty("remaining", out var remEl) ? remEl.GetInt32() : 0;
                     ShowOverlay($"パスコードが違います(残り {rem} 回)", true, final: true);
                     // The overlay is shown first. It stays final after Cleanup, because the later
                     // Closed is ignored.
                     Cleanup();
                     break;
                 case "locked":
-                    int sec = m.TryGetProperty("retry_sec", out var sE) ? sE.GetInt32() : 0;
+                    int sec = m.TryGetProperty("retry_sec", out var secEl) ? secEl.GetInt32() : 0;
                     ShowOverlay($"端末がロックされています({sec} 秒後に再試行してください)", true, final: true);
                     Cleanup();
                     break;
                 case "stats":
                     // Missing fields fall back to 0, empty text or false.
-                    _hostStats = (m.TryGetProperty("fps", out var f1) ? f1.GetInt32() : 0,
-                                  m.TryGetProperty("kbps", out var k1) ? k1.GetInt32() : 0,
-                                  m.TryGetProperty("codec", out var c1) ? (c1.GetString() ?? "") : "",
-                                  m.TryGetProperty("enc", out var en) ? (en.GetString() ?? "") : "",
-                                  m.TryGetProperty("relay", out var rl) && rl.ValueKind == JsonValueKind.True);
+                    _hostStats = (m.TryGetProperty("fps", out var fpsEl) ? fpsEl.GetInt32() : 0,
+                                  m.TryGetProperty("kbps", out var kbpsEl) ? kbpsEl.GetInt32() : 0,
+                                  m.TryGetProperty("codec", out var codecEl) ? (codecEl.GetString() ?? "") : "",
+                                  m.TryGetProperty("enc", out var encEl) ? (encEl.GetString() ?? "") : "",
+                                  m.TryGetProperty("relay", out var relayEl) && relayEl.ValueKind == JsonValueKind.True);
                     break;
             }
         }
@@ -186,11 +186,11 @@ namespace RalneVex.Desktop.Pages
             foreach (var mon in list)
             {
                 // A monitor without an id gets 0, so it becomes the one picked by default.
-                int id = mon.TryGetProperty("id", out var a) ? a.GetInt32() : 0;
-                string name = mon.TryGetProperty("name", out var b) ? (b.GetString() ?? $"モニタ {id}") : $"モニタ {id}";
-                int w = mon.TryGetProperty("w", out var cw) ? cw.GetInt32() : 0;
-                int h = mon.TryGetProperty("h", out var ch) ? ch.GetInt32() : 0;
-                bool primary = mon.TryGetProperty("primary", out var p) && p.ValueKind == JsonValueKind.True;
+                int id = mon.TryGetProperty("id", out var idEl) ? idEl.GetInt32() : 0;
+                string name = mon.TryGetProperty("name", out var nameEl) ? (nameEl.GetString() ?? $"モニタ {id}") : $"モニタ {id}";
+                int w = mon.TryGetProperty("w", out var wEl) ? wEl.GetInt32() : 0;
+                int h = mon.TryGetProperty("h", out var hEl) ? hEl.GetInt32() : 0;
+                bool primary = mon.TryGetProperty("primary", out var primaryEl) && primaryEl.ValueKind == JsonValueKind.True;
                 MonitorCombo.Items.Add(new ComboBoxItem
                 {
                     Content = $"{name} {w}×{h}{(primary ? " ★" : "")}",
